@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using DranoRen.App.Models;
 using DranoRen.App.Native;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace DranoRen.App.Services;
 

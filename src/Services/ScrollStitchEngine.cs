@@ -419,7 +419,7 @@ public sealed class ScrollStitchEngine
         FrameCount++;
 
         return new ScrollStitchUpdate(
-            TotalHeight >= _maxTotalHeight ? ScrollStitchStatus.LimitReached : ScrollStitchStatus.Prepended,
+            TotalHeight >= _maxTotalHeight ? ScrollStitchStatus.LimitReached : ScrollStitchStatus.AppendedTop,
             _width, TotalHeight, FrameCount, rows);
     }
 

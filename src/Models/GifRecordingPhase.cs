@@ -1,0 +1,3 @@
+namespace DranoRen.App.Models;
+
+public enum GifRecordingPhase { Recording, Encoding }

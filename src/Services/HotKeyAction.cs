@@ -1,0 +1,3 @@
+namespace DranoRen.App.Services;
+
+internal enum HotKeyAction { Capture, Gif, Pin }
