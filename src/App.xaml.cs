@@ -147,8 +147,11 @@ public partial class App : Application
 
     internal void ShowSettings()
     {
-        _settingsWindow ??= new SettingsWindow();
-        _settingsWindow.Closed += (_, _) => _settingsWindow = null;
+        if (_settingsWindow is null)
+        {
+            _settingsWindow = new SettingsWindow();
+            _settingsWindow.Closed += (_, _) => _settingsWindow = null;
+        }
         _settingsWindow.Show();
         _settingsWindow.Activate();
     }

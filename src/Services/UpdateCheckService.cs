@@ -11,6 +11,12 @@ internal static class UpdateCheckService
     private const string ManifestUrl = "https://download.vendor-site.example/tuckdock/latest.json";
     private const string DefaultDownloadPage = "https://tuckdock.vendor-site.example/en/download";
     private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(8) };
+    /// <summary>
+    /// TUCKDOCK_UPDATE_MANIFEST_URL, when set, replaces ManifestUrl, so a test can point the check
+    /// at a local server.
+    /// </summary>
+    private static string ManifestAddress =>
+        Environment.GetEnvironmentVariable("TUCKDOCK_UPDATE_MANIFEST_URL") is { Length: > 0 } url ? url : ManifestUrl;
 
     internal static Version CurrentVersion
     {
@@ -28,7 +34,7 @@ internal static class UpdateCheckService
         var current = CurrentVersion;
         try
         {
-            using var response = await Client.GetAsync(ManifestUrl, cancellationToken).ConfigureAwait(false);
+            using var response = await Client.GetAsync(ManifestAddress, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 return new UpdateCheckResult(false, current.ToString(3), null, null, "unavailable");
