@@ -29,6 +29,15 @@ internal static partial class NativeMethods
     [DllImport("user32.dll", SetLastError = true)]
     internal static extern bool UnregisterHotKey(nint window, int id);
 
+    [DllImport("user32.dll")]
+    internal static extern nint MonitorFromPoint(System.Drawing.Point point, uint flags);
+
+    /// <summary>
+    /// Type 0 is MDT_EFFECTIVE_DPI: 144 on a monitor scaled to 150%.
+    /// </summary>
+    [DllImport("shcore.dll")]
+    internal static extern int GetDpiForMonitor(nint monitor, int type, out uint dpiX, out uint dpiY);
+
     /// <summary>
     /// Returns APPMODEL_ERROR_NO_PACKAGE (15700) when the process has no package identity.
     /// </summary>

@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Windows.Media.Imaging;
 using DranoRen.App.Models;
+using DranoRen.App.Native;
 
 namespace DranoRen.App.Services;
 
@@ -21,7 +22,11 @@ public sealed class ScreenCaptureService
             .Select(screen => screen.Bounds)
             .Select(bounds =>
             {
-                var image = BitmapSource.Create(bounds.Width, bounds.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, CaptureRegionBgra32(bounds), bounds.Width * 4);
+                // The image carries its monitor's DPI, so at 150% it is 2/3 as many DIPs wide as
+                // pixels and an unstretched Image shows one image pixel per screen pixel.
+                if (NativeMethods.GetDpiForMonitor(NativeMethods.MonitorFromPoint(bounds.Location, 2), 0, out var dpiX, out var dpiY) != 0)
+                    dpiX = dpiY = 96;
+                var image = BitmapSource.Create(bounds.Width, bounds.Height, dpiX, dpiY, System.Windows.Media.PixelFormats.Bgra32, null, CaptureRegionBgra32(bounds), bounds.Width * 4);
                 image.Freeze();
                 return new CapturedScreen(image, bounds);
             })
