@@ -121,8 +121,9 @@ public partial class App : Application
 
     private IntPtr OnWindowMessage(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (message != WmHotKey || _hotKeys is null || !_hotKeys.TryResolve(wParam.ToInt32(), out var action, out _)) return IntPtr.Zero;
+        if (message != WmHotKey || _hotKeys is null || !_hotKeys.TryResolve(wParam.ToInt32(), out var action, out var gesture)) return IntPtr.Zero;
         handled = true;
+        if (_settingsWindow?.TakeShortcut(gesture) == true) return IntPtr.Zero;
         switch (action)
         {
             case HotKeyAction.Capture: Capture(); break;

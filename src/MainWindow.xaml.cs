@@ -32,6 +32,8 @@ public partial class MainWindow : Window
         App.Current.Items.CollectionChanged += (_, _) => Refresh();
         Workspace.Changed += () => { SyncShelf(); Refresh(); };
         App.Current.RecordingStatusChanged += ShowRecordingStatus;
+        // Group titles, stack names and the default shelf's name are made in the current language.
+        LocalizationService.Instance.PropertyChanged += (_, _) => { ShelfPicker.Items.Refresh(); SyncShelf(); _browser.Rows.Clear(); Refresh(); };
         // A moved taskbar or a new resolution changes the work area the dock fills.
         SystemParameters.StaticPropertyChanged += (_, e) => { if (e.PropertyName == nameof(SystemParameters.WorkArea)) PlaceOnScreen(); };
         SyncShelf();

@@ -152,7 +152,23 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        ((TextBox)sender).Text = gesture.ToString();
+        ApplyShortcut((TextBox)sender, gesture);
+    }
+
+    /// <summary>
+    /// A shortcut that is already registered never reaches the box as a key press: the program
+    /// receives it as a hotkey and hands it here while a shortcut box has the focus.
+    /// </summary>
+    internal bool TakeShortcut(HotKeyGesture gesture)
+    {
+        if (new[] { CaptureShortcutBox, GifShortcutBox, PinShortcutBox }.FirstOrDefault(box => box.IsKeyboardFocused) is not { } box) return false;
+        ApplyShortcut(box, gesture);
+        return true;
+    }
+
+    private void ApplyShortcut(TextBox box, HotKeyGesture gesture)
+    {
+        box.Text = gesture.ToString();
         string capture = CaptureShortcutBox.Text, gif = GifShortcutBox.Text, pin = PinShortcutBox.Text;
         var applied = App.Current.ApplyHotKeys(capture, gif, pin, () =>
         {
