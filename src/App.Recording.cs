@@ -98,7 +98,7 @@ public partial class App
         });
         ShowRecordingStatus(Status(new(TimeSpan.Zero, 0, 0), gif));
         if (gif)
-            return await new GifRecordingService().RecordAsync(region, new GifRecordingOptions(Settings.VideoFramesPerSecond, Settings.VideoMaxDimension, 30, true, "Balanced"), Storage.CurrentDirectory, stop.Task, progress, CancellationToken.None);
+            return await new GifRecordingService(region.WindowHandle != 0 ? (target, cursor) => new WindowFrameCapture(target, cursor) : null).RecordAsync(region, new GifRecordingOptions(Settings.VideoFramesPerSecond, Settings.VideoMaxDimension, 30, true, "Balanced"), Storage.CurrentDirectory, stop.Task, progress, CancellationToken.None);
         var effects = new RecordingEffects(Settings.HighlightClicks, Settings.ClickHighlightColor);
         using var monitor = new RecordingInputMonitor(region, Settings, effects);
         return await new VideoRecordingService().RecordAsync(region, new VideoRecordingOptions(Settings.VideoFramesPerSecond, Settings.VideoMaxDimension, true), Storage.CurrentDirectory, stop.Task, progress, CancellationToken.None, effects);

@@ -45,8 +45,8 @@ public partial class ScrollCaptureWindow : Window
         SourceInitialized += Window_SourceInitialized;
         Loaded += Window_Loaded;
         // Closing the window by any route yields null unless Done already finished. Finish ignores
-        // repeat calls.
-        Closing += (_, _) => Finish(accepted: false);
+        // repeat calls, and runs on Closed because it closes a still-visible window itself.
+        Closed += (_, _) => Finish(accepted: false);
     }
 
     public Task<BitmapSource?> ResultTask => _completion.Task;
@@ -148,15 +148,19 @@ public partial class ScrollCaptureWindow : Window
             var (update, preview) = await Task.Run(() =>
             {
                 var bgra = _captureService.CaptureRegionBgra32(bounds);
-                var u = _engine.AddFrame(bgra);
-                BitmapSource? p = null;
-                if (u.Status is ScrollStitchStatus.Initialized or ScrollStitchStatus.LimitReached
-                                   || (allowPreview && u.Status is ScrollStitchStatus.Appended or ScrollStitchStatus.AppendedTop))
+                // Finish may build the final image meanwhile, so the engine is used by one side at a time.
+                lock (_engine)
                 {
-                    p = _engine.BuildPreviewImage(maxWidth: 210, maxHeight: 1600);
-                }
+                    var u = _engine.AddFrame(bgra);
+                    BitmapSource? p = null;
+                    if (u.Status is ScrollStitchStatus.Initialized or ScrollStitchStatus.LimitReached
+                                       || (allowPreview && u.Status is ScrollStitchStatus.Appended or ScrollStitchStatus.AppendedTop))
+                    {
+                        p = _engine.BuildPreviewImage(maxWidth: 210, maxHeight: 1600);
+                    }
 
-                return (u, p);
+                    return (u, p);
+                }
             });
 
             if (preview is not null)
@@ -331,7 +335,7 @@ public partial class ScrollCaptureWindow : Window
         {
             try
             {
-                result = _engine.BuildImage();
+                lock (_engine) result = _engine.BuildImage();
             }
             catch
             {
