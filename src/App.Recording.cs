@@ -63,29 +63,27 @@ public partial class App
         var licenses = RecordingLicenseService.TryGetCurrent();
         if (licenses is null) { ShowMessage(LocalizationService.T("RecordingLicense.Storage")); return null; }
         if (!await licenses.CanRecordAsync() && new LicenseWindow(Settings, SettingsService, resumeRecording: true).ShowDialog() != true) return null;
-        licenses.StartTrialIfNeeded();
         GifCaptureRegion? region;
+        RecordingNative.GetWindowThreadProcessId(foreground, out var process);
         switch (Settings.RecordingMode)
         {
             case "Screen":
                 var screen = Forms.Screen.FromPoint(Forms.Cursor.Position).Bounds;
                 region = new(screen, screen);
                 break;
-            case "Window":
-                RecordingNative.GetWindowThreadProcessId(foreground, out var process);
-                // The tray menu and the dock are ours, so from them there is no window to record.
-                if (foreground == 0 || process == Environment.ProcessId)
-                {
-                    ShowMessage(LocalizationService.T("请先切换到要录制的窗口，再按录制快捷键。"));
-                    return null;
-                }
+            // From the tray menu or the dock the foreground window is ours, so the picker opens
+            // instead; its window snapping still lets the user take a window's area.
+            case "Window" when foreground != 0 && process != Environment.ProcessId:
                 region = new(RecordingTargets.Bounds(foreground), Forms.Screen.FromHandle(foreground).Bounds) { WindowHandle = foreground };
                 break;
             default:
                 region = (await MonitorSelectionSession.ShowAsync(new ScreenCaptureService(), recording: true) as GifRegionSelectionWindow)?.ResultRegion;
                 break;
         }
-        if (region is not null) await CountdownWindow.RunAsync(region.AbsolutePixelBounds, Settings.GifCountdownSeconds);
+        if (region is null) return null;
+        // The trial starts with the first recording, not with a picker that was cancelled.
+        licenses.StartTrialIfNeeded();
+        await CountdownWindow.RunAsync(region.AbsolutePixelBounds, Settings.GifCountdownSeconds);
         return region;
     }
 
@@ -98,7 +96,7 @@ public partial class App
         });
         ShowRecordingStatus(Status(new(TimeSpan.Zero, 0, 0), gif));
         if (gif)
-            return await new GifRecordingService(region.WindowHandle != 0 ? (target, cursor) => new WindowFrameCapture(target, cursor) : null).RecordAsync(region, new GifRecordingOptions(Settings.VideoFramesPerSecond, Settings.VideoMaxDimension, 30, true, "Balanced"), Storage.CurrentDirectory, stop.Task, progress, CancellationToken.None);
+            return await new GifRecordingService().RecordAsync(region, new GifRecordingOptions(Settings.VideoFramesPerSecond, Settings.VideoMaxDimension, 30, true, "Balanced"), Storage.CurrentDirectory, stop.Task, progress, CancellationToken.None);
         var effects = new RecordingEffects(Settings.HighlightClicks, Settings.ClickHighlightColor);
         using var monitor = new RecordingInputMonitor(region, Settings, effects);
         return await new VideoRecordingService().RecordAsync(region, new VideoRecordingOptions(Settings.VideoFramesPerSecond, Settings.VideoMaxDimension, true), Storage.CurrentDirectory, stop.Task, progress, CancellationToken.None, effects);

@@ -33,7 +33,17 @@ public partial class MainWindow : Window
         Workspace.Changed += () => { SyncShelf(); Refresh(); };
         App.Current.RecordingStatusChanged += ShowRecordingStatus;
         // Group titles, stack names and the default shelf's name are made in the current language.
-        LocalizationService.Instance.PropertyChanged += (_, _) => { ShelfPicker.Items.Refresh(); SyncShelf(); _browser.Rows.Clear(); Refresh(); };
+        // The closed picker shows its selection's old name until the selection changes, so it is
+        // cleared before SyncShelf selects the shelf again.
+        LocalizationService.Instance.PropertyChanged += (_, _) =>
+        {
+            ShelfPicker.Items.Refresh();
+            _syncingShelf = true;
+            ShelfPicker.SelectedItem = null;
+            SyncShelf();
+            _browser.Rows.Clear();
+            Refresh();
+        };
         // A moved taskbar or a new resolution changes the work area the dock fills.
         SystemParameters.StaticPropertyChanged += (_, e) => { if (e.PropertyName == nameof(SystemParameters.WorkArea)) PlaceOnScreen(); };
         SyncShelf();

@@ -194,19 +194,15 @@ public partial class SettingsWindow : Window
     private void ApplyFolder_Click(object sender, RoutedEventArgs e) => ApplyFolder();
 
     /// <summary>
-    /// A blank box means the system temporary folder. A folder that cannot be used is not saved;
-    /// new files then go to the system temporary folder until another folder is applied.
+    /// A blank box means the system temporary folder. A folder that cannot be used is not saved,
+    /// and the folder in use stays; the status shows why it was refused.
     /// </summary>
     private void ApplyFolder()
     {
         var root = FolderBox.Text.Trim();
         try
         {
-            if (App.Current.Storage.Initialize(root))
-            {
-                FolderStatus.Text = LocalizationService.T("临时文件夹不可用，已改用系统临时文件夹。");
-                return;
-            }
+            using (var prepared = App.Current.Storage.Prepare(root)) prepared.Commit();
             _settings.TemporaryStorageRoot = root;
             Save();
             FolderStatus.Text = LocalizationService.T("Settings.Storage.Applied");

@@ -29,6 +29,10 @@ public sealed class ShelfItem : INotifyPropertyChanged
     public DateTime AddedAt { get; init; } = DateTime.Now;
     public string ShelfId { get; set; } = "default";
     public bool IsTemporary { get; init; }
+    /// <summary>
+    /// A single file on disk, which "保存副本…" can copy; a folder or a stack cannot be.
+    /// </summary>
+    public bool IsFile => Kind is not (ShelfItemKind.Folder or ShelfItemKind.Stack);
     public bool IsVideo => Kind == ShelfItemKind.Video;
     public bool IsStack => Kind == ShelfItemKind.Stack;
 

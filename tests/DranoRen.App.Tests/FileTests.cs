@@ -72,6 +72,20 @@ public sealed class FileTests : IDisposable
     }
 
     [Fact]
+    public void Applying_an_unusable_root_keeps_the_working_folder_and_says_why()
+    {
+        using var storage = new TemporaryStorageService(_folder);
+        storage.Initialize(null);
+        var working = storage.CurrentDirectory;
+
+        var error = Assert.Throws<ArgumentException>(() => { using var prepared = storage.Prepare("relative/cache"); prepared.Commit(); });
+
+        Assert.True(TemporaryStorageService.IsStorageError(error));
+        Assert.Equal("请输入完整的文件夹路径，例如 D:\\Cache。", error.Message);
+        Assert.Equal(working, storage.CurrentDirectory);
+    }
+
+    [Fact]
     public void The_frame_cache_refuses_frames_past_its_byte_budget()
     {
         using var cache = new GifFrameCache(_folder, maximumBytes: 10);
