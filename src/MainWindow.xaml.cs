@@ -33,17 +33,7 @@ public partial class MainWindow : Window
         Workspace.Changed += () => { SyncShelf(); Refresh(); };
         App.Current.RecordingStatusChanged += ShowRecordingStatus;
         // Group titles, stack names and the default shelf's name are made in the current language.
-        // The closed picker shows its selection's old name until the selection changes, so it is
-        // cleared before SyncShelf selects the shelf again.
-        LocalizationService.Instance.PropertyChanged += (_, _) =>
-        {
-            ShelfPicker.Items.Refresh();
-            _syncingShelf = true;
-            ShelfPicker.SelectedItem = null;
-            SyncShelf();
-            _browser.Rows.Clear();
-            Refresh();
-        };
+        LocalizationService.Instance.PropertyChanged += (_, _) => { ShelfPicker.Items.Refresh(); SyncShelf(); _browser.Rows.Clear(); Refresh(); };
         // A moved taskbar or a new resolution changes the work area the dock fills.
         SystemParameters.StaticPropertyChanged += (_, e) => { if (e.PropertyName == nameof(SystemParameters.WorkArea)) PlaceOnScreen(); };
         SyncShelf();
@@ -103,11 +93,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Renaming replaces the selected ShelfDefinition, which clears the picker's selection, so the
-    /// picker is set back to CurrentId after every change without selecting again.
+    /// picker is set back to CurrentId after every change without selecting again. The closed box
+    /// keeps its selection's old name (after a language change) until the selection changes, so it
+    /// is cleared first.
     /// </summary>
     private void SyncShelf()
     {
         _syncingShelf = true;
+        ShelfPicker.SelectedItem = null;
         ShelfPicker.SelectedValue = Workspace.CurrentId;
         _syncingShelf = false;
     }
