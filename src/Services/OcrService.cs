@@ -198,7 +198,9 @@ public sealed class OcrService : IDisposable
 
     private void EnsureOnnxLoaded()
     {
-        if (_onnxAttempted || _disposed)
+        // Here the attempt flag is read only under the lock, so a call that arrives while the warm-up
+        // is still loading waits for the models instead of taking ONNX as unavailable.
+        if (_disposed)
         {
             return;
         }
@@ -337,13 +339,18 @@ public sealed class OcrService : IDisposable
             // Passing y0 puts returned lines in full-image coordinates, which the overlap check
             // compares across tiles.
             var found = RecognizeTile(tile, width, tileH, y0, cancellation);
+            // A tile's lines are compared only with earlier tiles' lines, so two short boxes of one
+            // row in the same tile are never taken for copies of each other.
+            var fresh = new List<OcrLine>();
             foreach (var line in found)
             {
                 if (!IsDuplicateInOverlap(all, line))
                 {
-                    all.Add(line);
+                    fresh.Add(line);
                 }
             }
+
+            all.AddRange(fresh);
 
             if (y0 + tileH >= height)
             {

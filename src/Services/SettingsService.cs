@@ -38,13 +38,9 @@ public sealed class SettingsService
     {
         try
         {
-            if (!File.Exists(_settingsPath))
-            {
-                return new AppSettings();
-            }
-
-            var json = File.ReadAllText(_settingsPath);
-            // A JSON document of just null deserializes to null, so it falls back to defaults.
+            // A missing file reads as a JSON document of just null, which deserializes to null, so
+            // it falls back to defaults and still takes the system startup state below.
+            var json = File.Exists(_settingsPath) ? File.ReadAllText(_settingsPath) : "null";
             var settings = JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
             Normalize(settings);
             if (_updateStartup)
