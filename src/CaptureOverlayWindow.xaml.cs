@@ -129,8 +129,7 @@ public partial class CaptureOverlayWindow : Window
     private void OnSourceInitialized(object? sender, EventArgs e)
     {
         System.Drawing.Rectangle r = _capturedScreen.PixelBounds;
-        // SWP_SHOWWINDOW
-        NativeMethods.SetWindowPos(new WindowInteropHelper(this).Handle, NativeMethods.HwndTopmost, r.X, r.Y, r.Width, r.Height, 0x0040);
+        NativeMethods.SetWindowPos(new WindowInteropHelper(this).Handle, NativeMethods.HwndTopmost, r.X, r.Y, r.Width, r.Height, NativeMethods.SwpShowWindow);
     }
 
     private void CaptureRoot_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => Guard(() =>

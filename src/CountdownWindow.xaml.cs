@@ -51,10 +51,10 @@ public partial class CountdownWindow : Window
         var handle = new WindowInteropHelper(this).Handle;
         // The recording starts right after Close; a frame taken while the window is still fading
         // out must not show it.
-        NativeMethods.SetWindowDisplayAffinity(handle, NativeMethods.WdaExcludefromcapture);
+        NativeMethods.SetWindowDisplayAffinity(handle, NativeMethods.WdaExcludeFromCapture);
         var scale = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice ?? Matrix.Identity;
         int width = (int)Math.Round(Width * scale.M11), height = (int)Math.Round(Height * scale.M22);
         NativeMethods.SetWindowPos(handle, NativeMethods.HwndTopmost, _area.X + (_area.Width - width) / 2,
-            _area.Y + (_area.Height - height) / 2, width, height, NativeMethods.SwpNoactivate);
+            _area.Y + (_area.Height - height) / 2, width, height, NativeMethods.SwpNoActivate);
     }
 }

@@ -49,7 +49,7 @@ public partial class GifRegionSelectionWindow : Window
     private void Window_SourceInitialized(object? sender, EventArgs e) =>
         NativeMethods.SetWindowPos(new WindowInteropHelper(this).Handle, NativeMethods.HwndTopmost,
             _screen.PixelBounds.X, _screen.PixelBounds.Y, _screen.PixelBounds.Width,
-            _screen.PixelBounds.Height, 0x0040u);
+            _screen.PixelBounds.Height, NativeMethods.SwpShowWindow);
 
     private void Window_MouseLeftButtonDown(object? sender, MouseButtonEventArgs e) =>
         Guard(() => BeginRegionSelection(e.GetPosition(RootGrid)));

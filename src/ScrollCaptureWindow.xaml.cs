@@ -56,7 +56,7 @@ public partial class ScrollCaptureWindow : Window
         var handle = new WindowInteropHelper(this).Handle;
         // Excludes this panel from screen capture, so it never shows up in stitched frames even
         // when it overlaps the region.
-        NativeMethods.SetWindowDisplayAffinity(handle, NativeMethods.WdaExcludefromcapture);
+        NativeMethods.SetWindowDisplayAffinity(handle, NativeMethods.WdaExcludeFromCapture);
         PositionWindow(handle);
     }
 
@@ -99,9 +99,9 @@ public partial class ScrollCaptureWindow : Window
             x = Math.Clamp(monitor.Right - widthPx - 16, monitor.Left + 8, Math.Max(monitor.Left + 8, monitor.Right - widthPx - 8));
         }
         var y = Math.Clamp(region.Top, monitor.Top + 12, Math.Max(monitor.Top + 12, monitor.Bottom - heightPx - 12));
-        // SwpNoactivate leaves focus with the target window, so manual and synthetic wheel input
+        // SwpNoActivate leaves focus with the target window, so manual and synthetic wheel input
         // keep reaching it.
-        NativeMethods.SetWindowPos(handle, NativeMethods.HwndTopmost, x, y, widthPx, heightPx, NativeMethods.SwpNoactivate | NativeMethods.SwpShowwindow);
+        NativeMethods.SetWindowPos(handle, NativeMethods.HwndTopmost, x, y, widthPx, heightPx, NativeMethods.SwpNoActivate | NativeMethods.SwpShowWindow);
     }
 
     private async void PollTimer_Tick(object? sender, EventArgs e)

@@ -2,17 +2,17 @@ using System.Runtime.InteropServices;
 
 namespace DranoRen.App.Native;
 
-internal static partial class NativeMethods
+internal static class NativeMethods
 {
     internal const nint HwndTopmost = -1;
-    internal const uint SwpNoactivate = 0x0010;
-    internal const uint SwpShowwindow = 0x0040;
+    internal const uint SwpNoActivate = 0x0010;
+    internal const uint SwpShowWindow = 0x0040;
     /// <summary>
     /// Windows 10 2004 and later; older systems reject it and the window stays capturable.
     /// </summary>
-    internal const uint WdaExcludefromcapture = 0x0011;
+    internal const uint WdaExcludeFromCapture = 0x0011;
     private const uint InputMouse = 0;
-    private const uint MouseeventfWheel = 0x0800;
+    private const uint MouseEventFWheel = 0x0800;
 
     [DllImport("user32.dll", SetLastError = true)]
     internal static extern bool SetWindowPos(nint window, nint insertAfter, int x, int y, int width, int height, uint flags);
@@ -48,7 +48,7 @@ internal static partial class NativeMethods
     /// One vertical wheel event at the cursor; -120 is one notch towards the user (scroll down).
     /// </summary>
     internal static void SendMouseWheel(int delta) =>
-        SendInput(1, [new Input { Type = InputMouse, Mouse = new MouseInput { MouseData = delta, Flags = MouseeventfWheel } }], Marshal.SizeOf<Input>());
+        SendInput(1, [new Input { Type = InputMouse, Mouse = new MouseInput { MouseData = delta, Flags = MouseEventFWheel } }], Marshal.SizeOf<Input>());
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern uint SendInput(uint count, Input[] inputs, int size);
