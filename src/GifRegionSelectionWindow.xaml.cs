@@ -84,10 +84,10 @@ public partial class GifRegionSelectionWindow : Window
         ReleaseMouseCapture();
         // Anything under 16 px wide or high cancels instead of producing a region.
         if (selected.Width < 16 || selected.Height < 16) { Cancel(); return; }
-        var pixelUnion = new Rectangle(selected.X, selected.Y, selected.Width, selected.Height);
+        var pixelRect = new Rectangle(selected.X, selected.Y, selected.Width, selected.Height);
         // The gesture rect is relative to the captured image. The screen origin is added for
         // desktop coordinates, so X 100 on a screen at 1920 becomes 2020.
-        var desktop = new Rectangle(_screen.PixelBounds.X + pixelUnion.X, _screen.PixelBounds.Y + pixelUnion.Y, pixelUnion.Width, pixelUnion.Height);
+        var desktop = new Rectangle(_screen.PixelBounds.X + pixelRect.X, _screen.PixelBounds.Y + pixelRect.Y, pixelRect.Width, pixelRect.Height);
         ResultRegion = new GifCaptureRegion(desktop, _screen.PixelBounds);
         // A host callback takes priority. DialogResult can only be set on a window shown with
         // ShowDialog.
@@ -117,8 +117,7 @@ public partial class GifRegionSelectionWindow : Window
 
     private void UpdateSelection(Point current)
     {
-        var rect = GestureRect(current);
-        PaintSelection(rect);
+        PaintSelection(GestureRect(current));
     }
 
     private void PaintSelection(Int32Rect rect)
@@ -129,9 +128,7 @@ public partial class GifRegionSelectionWindow : Window
         SelectionBorder.Margin = new Thickness(_selection.Left, _selection.Top, 0, 0);
         SelectionBorder.Width = _selection.Width;
         SelectionBorder.Height = _selection.Height;
-        var sx = _screen.Image.PixelWidth / Math.Max(1, RootGrid.ActualWidth);
-        var sy = _screen.Image.PixelHeight / Math.Max(1, RootGrid.ActualHeight);
-        SizeText.Text = $"{Math.Round(_selection.Width * sx):0} × {Math.Round(_selection.Height * sy):0}";
+        SizeText.Text = $"{Math.Round(_selection.Width * ScaleX):0} × {Math.Round(_selection.Height * ScaleY):0}";
         // The badge sits 31 DIPs above the selection, never closer than 4 DIPs to the top or left,
         // and leaves about 110 DIPs on the right.
         SizeBadge.Margin = new Thickness(Math.Clamp(_selection.Left, 4,

@@ -14,7 +14,7 @@ internal static class MonitorSelectionSession
     {
         cancellation.ThrowIfCancellationRequested();
 
-        var windows = WindowSnapSelection.Snapshot();
+        var snapWindows = WindowSnapSelection.Snapshot();
         var screens = capture.CaptureAllMonitors();
         var cursor = System.Windows.Forms.Cursor.Position;
         // false sorts before true, so the monitor under the cursor comes last; it is shown last
@@ -28,8 +28,8 @@ internal static class MonitorSelectionSession
             foreach (var screen in orderedScreens)
             {
                 windowsToShow.Add(recording
-                    ? new GifRegionSelectionWindow(screen, windows)
-                    : new CaptureOverlayWindow(screen, windows));
+                    ? new GifRegionSelectionWindow(screen, snapWindows)
+                    : new CaptureOverlayWindow(screen, snapWindows));
             }
             // Once handed over, the second overload owns closing the overlays; this catch covers
             // failures while building them.
@@ -92,12 +92,12 @@ internal static class MonitorSelectionSession
 
         // DisplaySettingsChanged may be raised off the UI thread, so ending is marshalled to the
         // overlays' dispatcher.
-        void displayChanged(object? a, EventArgs b) => dispatcher.BeginInvoke(
+        void OnDisplaySettingsChanged(object? sender, EventArgs e) => dispatcher.BeginInvoke(
             () => EndAll(null, accepted: false));
         try
         {
             cancellation.ThrowIfCancellationRequested();
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += displayChanged;
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += OnDisplaySettingsChanged;
             foreach (var window in windows)
             {
                 if (window is CaptureOverlayWindow overlay)
@@ -138,7 +138,7 @@ internal static class MonitorSelectionSession
                 // Stops any EndAll still queued on the dispatcher from acting after cleanup.
                 ended = true;
                 // SystemEvents is static and would otherwise keep this session's closures alive.
-                Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= displayChanged;
+                Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
                 foreach (var window in windows)
                 {
                     window.Closed -= OnChildClosed;

@@ -190,17 +190,17 @@ public sealed class ScrollStitchEngine
 
         // This is the incoming frame's position in stitched coordinates. A positive shift moves it
         // down and a negative one moves it up.
-        int prevFrameY = _currentY + shift;
+        int frameY = _currentY + shift;
         byte[] frameCopy = CopyBytes(bgraPixels);
         _lastFrame = frameCopy;
         _lastBinSig = sig;
         _lastRowEnergy = energy;
-        _currentY = prevFrameY;
+        _currentY = frameY;
 
         // ---- update top/bottom frontier -------------------------------
-        if (prevFrameY > _maxY)
+        if (frameY > _maxY)
         {
-            int nominalGrowth = prevFrameY - _maxY;
+            int nominalGrowth = frameY - _maxY;
             int actualGrowth = nominalGrowth;
 
             // Growth here was found through the chain of last frames. When the last frame is not
@@ -224,7 +224,7 @@ public sealed class ScrollStitchEngine
                     stickyTopCurrent = refuteStickyTop;
                     stickyBottomCurrent = refuteStickyBottom;
                 }
-                else if (nominalGrowth < (activeHeight) * 0.75)
+                else if (nominalGrowth < activeHeight * 0.75)
                     return new ScrollStitchUpdate(
                         ScrollStitchStatus.Unchanged, _width, TotalHeight, FrameCount, 0);
             }
@@ -232,9 +232,9 @@ public sealed class ScrollStitchEngine
             return AppendBottomRows(frameCopy, sig, energy, actualGrowth, stickyTopCurrent, stickyBottomCurrent);
         }
 
-        if (prevFrameY < _minY)
+        if (frameY < _minY)
         {
-            int nominalGrowth = _minY - prevFrameY;
+            int nominalGrowth = _minY - frameY;
             int actualGrowth = nominalGrowth;
 
             if (!prevIsTop)
@@ -252,7 +252,7 @@ public sealed class ScrollStitchEngine
                     stickyTopCurrent = refuteStickyTop;
                     stickyBottomCurrent = refuteStickyBottom;
                 }
-                else if (nominalGrowth < (activeHeight) * 0.75)
+                else if (nominalGrowth < activeHeight * 0.75)
                     return new ScrollStitchUpdate(
                         ScrollStitchStatus.Unchanged, _width, TotalHeight, FrameCount, 0);
             }
@@ -334,8 +334,7 @@ public sealed class ScrollStitchEngine
             return new ScrollStitchUpdate(
                 ScrollStitchStatus.LimitReached, _width, TotalHeight, FrameCount, 0);
 
-        int bodyTop = _frameHeight - _stickyBottom;
-        int bodyDataRows = bodyTop;
+        int bodyDataRows = _frameHeight - _stickyBottom;
         // The newly revealed strip is the last shift rows above the footer. Example: height 1000,
         // footer 60, shift 120 copies rows 820 to 939. A budget cut keeps the top of that strip so
         // it joins the body.
@@ -595,11 +594,11 @@ public sealed class ScrollStitchEngine
             if (activeStickyTop < _stickyTop)
             {
                 // Header shrank → promote released rows into the body.
-                int growth = _stickyTop - activeStickyTop;
-                if (_headerChunk is not null && growth > 0)
+                int shrink = _stickyTop - activeStickyTop;
+                if (_headerChunk is not null && shrink > 0)
                 {
                     int oldHeader = _headerHeight;
-                    int promote = Math.Min(growth, oldHeader);
+                    int promote = Math.Min(shrink, oldHeader);
                     // The released header rows are its lowest ones, which border the body top. For
                     // the footer, the released rows are its top rows.
                     _bodyChunks.Insert(0, SliceRows(_headerChunk, oldHeader - promote, promote));
@@ -638,10 +637,10 @@ public sealed class ScrollStitchEngine
         float[] prevEnergy, float[] currEnergy, int activeTop, int activeBottom)
     {
         int activeH = activeBottom - activeTop;
-        int searchMax = Math.Clamp(activeH / 8, 24, 120);
-        // Every candidate keeps at least searchMax rows of overlap. Example: active height 800
-        // gives searchMax 100 and shifts 4 to 700. Heights under 28 give no candidate.
-        int maxShift = activeH - searchMax;
+        int minOverlap = Math.Clamp(activeH / 8, 24, 120);
+        // Every candidate keeps at least minOverlap rows of overlap. Example: active height 800
+        // gives minOverlap 100 and shifts 4 to 700. Heights under 28 give no candidate.
+        int maxShift = activeH - minOverlap;
 
         if (maxShift < MinScrollShift) return (-1, double.MaxValue);
 
@@ -701,7 +700,7 @@ public sealed class ScrollStitchEngine
         // Fingerprint verification: coarse candidates and expanded ±2 neighbors.
         int bestShift = -1;
         double bestScore = double.MaxValue;
-        double bestCandidateVariance = 0;
+        double bestMeanRowEnergy = 0;
         var tried = new HashSet<int>();
 
         foreach (var (candidateShift, _) in candidates)
@@ -716,12 +715,12 @@ public sealed class ScrollStitchEngine
                 if (expanded < MinScrollShift || expanded > maxShift || !tried.Add(expanded))
                     continue;
 
-                var (score, activeMad, candidateVariance) = VerifyShiftRgbTrimmed(
+                var (score, activeMad, meanRowEnergy) = VerifyShiftRgbTrimmed(
                     prev, curr, prevEnergy, currEnergy, activeTop, activeBottom, expanded);
 
                 // A mean row energy below 1.2 counts as flat content, which gets the stricter
                 // limit.
-                double maxAccepted = candidateVariance >= 1.2
+                double maxAccepted = meanRowEnergy >= 1.2
                     ? MaxAcceptedMadTextured
                     : MaxAcceptedMadFlat;
                 if (score > maxAccepted || activeMad > MaxAcceptedActivePixelMad) continue;
@@ -732,13 +731,13 @@ public sealed class ScrollStitchEngine
                 {
                     bestScore = score;
                     bestShift = expanded;
-                    bestCandidateVariance = candidateVariance;
+                    bestMeanRowEnergy = meanRowEnergy;
                 }
             }
         }
 
         // Reject near-flat content whose best match is still imprecise.
-        if (bestShift >= MinScrollShift && bestCandidateVariance < 0.08 && bestScore > 1.0)
+        if (bestShift >= MinScrollShift && bestMeanRowEnergy < 0.08 && bestScore > 1.0)
             return (-1, double.MaxValue);
 
         return (bestShift, bestScore);
@@ -776,7 +775,7 @@ public sealed class ScrollStitchEngine
     /// Returns the trimmed weighted RGB MAD, the MAD over active pixels, and mean row energy. Both
     /// MADs are per channel on a 0 to 255 scale.
     /// </summary>
-    private (double score, double variance, double candidateVariance) VerifyShiftRgbTrimmed(
+    private (double score, double activeMad, double meanRowEnergy) VerifyShiftRgbTrimmed(
         byte[] prev, byte[] curr,
         float[] prevEnergy, float[] currEnergy,
         int activeTop, int activeBottom, int dy)
@@ -786,7 +785,7 @@ public sealed class ScrollStitchEngine
         var rowMadsNorm = new double[fineRows.Length];
         var rowWeights = new double[fineRows.Length];
         var activeRowDiffs = new List<double>(fineRows.Length);
-        double candidateVarianceSum = 0;
+        double rowEnergySum = 0;
 
         for (int idx = 0; idx < fineRows.Length; idx++)
         {
@@ -799,35 +798,35 @@ public sealed class ScrollStitchEngine
             // A pixel counts as active below when its summed RGB distance from this row's first
             // sampled pixel in the current frame exceeds 36. The same reference is used for both
             // frames.
-            int vfRef = _fineColumns[0] * 4;
-            int vfR = curr[currRowStart + vfRef];
-            int vfG = curr[currRowStart + vfRef + 1];
-            int vfB = curr[currRowStart + vfRef + 2];
+            int refOffset = _fineColumns[0] * 4;
+            int refR = curr[currRowStart + refOffset];
+            int refG = curr[currRowStart + refOffset + 1];
+            int refB = curr[currRowStart + refOffset + 2];
 
             long rowSad = 0;
             long rowActiveDiff = 0;
-            int rowCount = 0;
+            int activePixelCount = 0;
 
-            for (int kk = 0; kk < _fineColumns.Length; kk++)
+            for (int column = 0; column < _fineColumns.Length; column++)
             {
-                int vfX = _fineColumns[kk] * 4;
-                byte pr = prev[prevRowStart + vfX];
-                byte pg = prev[prevRowStart + vfX + 1];
-                byte pb = prev[prevRowStart + vfX + 2];
-                int cr = curr[currRowStart + vfX];
-                int cg = curr[currRowStart + vfX + 1];
-                int cb = curr[currRowStart + vfX + 2];
-                
+                int pixelOffset = _fineColumns[column] * 4;
+                byte pr = prev[prevRowStart + pixelOffset];
+                byte pg = prev[prevRowStart + pixelOffset + 1];
+                byte pb = prev[prevRowStart + pixelOffset + 2];
+                int cr = curr[currRowStart + pixelOffset];
+                int cg = curr[currRowStart + pixelOffset + 1];
+                int cb = curr[currRowStart + pixelOffset + 2];
+
                 int diff = Math.Abs(pr - cr) + Math.Abs(pg - cg) + Math.Abs(pb - cb);
                 rowSad += diff;
 
-                bool prevActive = (Math.Abs(pr - vfR) + Math.Abs(pg - vfG) + Math.Abs(pb - vfB) > 36);
-                bool currActive = (Math.Abs(cr - vfR) + Math.Abs(cg - vfG) + Math.Abs(cb - vfB) > 36);
+                bool prevActive = (Math.Abs(pr - refR) + Math.Abs(pg - refG) + Math.Abs(pb - refB) > 36);
+                bool currActive = (Math.Abs(cr - refR) + Math.Abs(cg - refG) + Math.Abs(cb - refB) > 36);
 
                 if (prevActive || currActive)
                 {
                     rowActiveDiff += diff;
-                    rowCount++;
+                    activePixelCount++;
                 }
             }
 
@@ -839,11 +838,11 @@ public sealed class ScrollStitchEngine
             rowWeights[idx] = 1.0 + 0.5 * weight;
 
             // Accumulate mean row energy as a texture measure.
-            candidateVarianceSum += weight;
+            rowEnergySum += weight;
 
-            if (rowCount >= 4)
+            if (activePixelCount >= 4)
             {
-                activeRowDiffs.Add(rowActiveDiff / (rowCount * 3.0));
+                activeRowDiffs.Add(rowActiveDiff / (activePixelCount * 3.0));
             }
         }
 
@@ -864,10 +863,10 @@ public sealed class ScrollStitchEngine
         int trimCount = Math.Max(4, (int)(fineRows.Length * 0.85));
         double weightedMadSum = 0;
         double weightSumNorm = 0;
-        for (int yi = 0; yi < trimCount; yi++)
+        for (int i = 0; i < trimCount; i++)
         {
-            weightedMadSum += rowMadsNorm[yi] * rowWeights[yi];
-            weightSumNorm += rowWeights[yi];
+            weightedMadSum += rowMadsNorm[i] * rowWeights[i];
+            weightSumNorm += rowWeights[i];
         }
 
         if (weightSumNorm <= 0) return (double.MaxValue, double.MaxValue, 0.0);
@@ -878,7 +877,7 @@ public sealed class ScrollStitchEngine
             texturedMads.Sort();
             int texturedTrim = Math.Max(2, (int)(texturedMads.Count * 0.8));
             double texturedSum = 0;
-            for (int yi = 0; yi < texturedTrim; yi++) texturedSum += texturedMads[yi];
+            for (int i = 0; i < texturedTrim; i++) texturedSum += texturedMads[i];
             // The textured mean can only raise the score, so well-matching flat rows cannot hide a
             // mismatch in rows that carry detail.
             matchedRowMad = Math.Max(matchedRowMad, texturedSum / texturedTrim);
@@ -890,12 +889,12 @@ public sealed class ScrollStitchEngine
             activeRowDiffs.Sort();
             int activeTrim = Math.Max(2, (int)(activeRowDiffs.Count * 0.8));
             double sumActive = 0;
-            for (int yi = 0; yi < activeTrim; yi++) sumActive += activeRowDiffs[yi];
+            for (int i = 0; i < activeTrim; i++) sumActive += activeRowDiffs[i];
             activeRowMad = sumActive / activeTrim;
         }
 
-        double avgCandidateVariance = candidateVarianceSum / fineRows.Length;
-        return (matchedRowMad, activeRowMad, avgCandidateVariance);
+        double meanRowEnergy = rowEnergySum / fineRows.Length;
+        return (matchedRowMad, activeRowMad, meanRowEnergy);
     }
 
     private byte[] ComputeBinSignature(byte[] bgra, out float[] rowEnergy)
@@ -924,9 +923,9 @@ public sealed class ScrollStitchEngine
                 int sampleCount = 0;
                 int prevLum = -1;
 
-                for (int xx = startCol; xx < endCol; xx += colStep)
+                for (int x = startCol; x < endCol; x += colStep)
                 {
-                    int i = rowStart + xx * 4;
+                    int i = rowStart + x * 4;
                     // Weights 29, 150 and 77 sum to 256, so the shift keeps luma in 0 to 255.
                     // Bytes are read as B, G, R.
                     int lum = (bgra[i] * 29 + bgra[i + 1] * 150 + bgra[i + 2] * 77) >> 8;
