@@ -427,7 +427,7 @@ public sealed class OcrService : IDisposable
         // Sorting by recognition width keeps samples of similar width in one batch, so less of
         // each tensor is padding.
         var ordered = boxes
-            .Select((box, i) => (Box: box, Width: ComputeRecWidth(box), I: i))
+            .Select((box, i) => (Box: box, Width: ComputeRecWidth(box), Index: i))
             .OrderBy(x => x.Width)
             .ToArray();
 
@@ -597,14 +597,14 @@ public sealed class OcrService : IDisposable
                 var w01 = wx0 * fy;
                 var w11 = fx * fy;
 
-                var r = bgra[i00] * w00 + bgra[i10] * w10 + bgra[i01] * w01 + bgra[i11] * w11;
-                var g = bgra[i00 + 1] * w00 + bgra[i10 + 1] * w10 + bgra[i01 + 1] * w01 + bgra[i11 + 1] * w11;
-                var b = bgra[i00 + 2] * w00 + bgra[i10 + 2] * w10 + bgra[i01 + 2] * w01 + bgra[i11 + 2] * w11;
+                var blue = bgra[i00] * w00 + bgra[i10] * w10 + bgra[i01] * w01 + bgra[i11] * w11;
+                var green = bgra[i00 + 1] * w00 + bgra[i10 + 1] * w10 + bgra[i01 + 1] * w01 + bgra[i11 + 1] * w11;
+                var red = bgra[i00 + 2] * w00 + bgra[i10 + 2] * w10 + bgra[i01 + 2] * w01 + bgra[i11 + 2] * w11;
 
                 var p = dstRow + x;
-                tensor[p] = r * a0 + c0;
-                tensor[plane + p] = g * a1 + c1;
-                tensor[2 * plane + p] = b * a2 + c2;
+                tensor[p] = blue * a0 + c0;
+                tensor[plane + p] = green * a1 + c1;
+                tensor[2 * plane + p] = red * a2 + c2;
             }
         }
 
@@ -733,12 +733,12 @@ public sealed class OcrService : IDisposable
         byte[] bgra,
         int imgW,
         int imgH,
-        ReadOnlySpan<(IntBox Box, int Width, int I)> batch)
+        ReadOnlySpan<(IntBox Box, int Width, int Index)> batch)
     {
         var n = batch.Length;
         // This relies on ordered being ascending by width, so every sample is padded to the last
         // and widest one.
-        var batchW = batch[^1].Width; // sorted ascending — last is the widest (padding cost)
+        var batchW = batch[^1].Width;
 
         var tensor = BuildRecBatchTensor(bgra, imgW, imgH, batch, batchW, RecImageHeight);
         using var results = _recSession!.Run(new[] { NamedOnnxValue.CreateFromTensor(_recInputName!, tensor) });
@@ -803,8 +803,7 @@ public sealed class OcrService : IDisposable
                 if (best != 0 && best != last)
                 {
                     // A class index beyond the dictionary decodes as a space.
-                    var ch = best < dict.Length ? dict[best] : " ";
-                    sb.Append(ch);
+                    sb.Append(best < dict.Length ? dict[best] : " ");
                     // Confidence is the mean clamped peak score over emitted characters only. With
                     // no characters it is 0, which RecMinConfidence then rejects.
                     confSum += Math.Clamp(bestVal, 0f, 1f);
@@ -825,7 +824,7 @@ public sealed class OcrService : IDisposable
         byte[] bgra,
         int imgW,
         int imgH,
-        ReadOnlySpan<(IntBox Box, int Width, int I)> batch,
+        ReadOnlySpan<(IntBox Box, int Width, int Index)> batch,
         int batchW,
         int dstH)
     {
@@ -878,15 +877,15 @@ public sealed class OcrService : IDisposable
                     var w01 = wx0 * fy;
                     var w11 = fx * fy;
 
-                    var r = bgra[i00] * w00 + bgra[i10] * w10 + bgra[i01] * w01 + bgra[i11] * w11;
-                    var g = bgra[i00 + 1] * w00 + bgra[i10 + 1] * w10 + bgra[i01 + 1] * w01 + bgra[i11 + 1] * w11;
-                    var b = bgra[i00 + 2] * w00 + bgra[i10 + 2] * w10 + bgra[i01 + 2] * w01 + bgra[i11 + 2] * w11;
+                    var blue = bgra[i00] * w00 + bgra[i10] * w10 + bgra[i01] * w01 + bgra[i11] * w11;
+                    var green = bgra[i00 + 1] * w00 + bgra[i10 + 1] * w10 + bgra[i01 + 1] * w01 + bgra[i11 + 1] * w11;
+                    var red = bgra[i00 + 2] * w00 + bgra[i10 + 2] * w10 + bgra[i01 + 2] * w01 + bgra[i11 + 2] * w11;
 
                     var p = dstRow + x;
                     // PaddleOCR rec normalization: (v/255 - 0.5) / 0.5
-                    tensor[p] = r * (1f / 255f) * 2f - 1f;
-                    tensor[plane + p] = g * (1f / 255f) * 2f - 1f;
-                    tensor[2 * plane + p] = b * (1f / 255f) * 2f - 1f;
+                    tensor[p] = blue * (1f / 255f) * 2f - 1f;
+                    tensor[plane + p] = green * (1f / 255f) * 2f - 1f;
+                    tensor[2 * plane + p] = red * (1f / 255f) * 2f - 1f;
                 }
             }
         }

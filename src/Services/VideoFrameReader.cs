@@ -82,8 +82,8 @@ internal sealed class VideoFrameReader : IDisposable
                 _offsetX = _offsetY = 0;
                 // A 16-byte aperture is an MFVideoArea: integer parts of the x and y offsets at
                 // bytes 2 and 6, width and height at 8 and 12.
-                if (type.GetBlobSize(MediaTypeAttributeKeys.MinimumDisplayAperture, out var aperture).Success &&
-                    aperture == 16)
+                if (type.GetBlobSize(MediaTypeAttributeKeys.MinimumDisplayAperture, out var apertureSize).Success &&
+                    apertureSize == 16)
                 {
                     var value = type.GetBlob(MediaTypeAttributeKeys.MinimumDisplayAperture);
                     _offsetX = BitConverter.ToInt16(value, 2);

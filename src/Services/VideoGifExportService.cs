@@ -34,7 +34,7 @@ internal sealed class VideoGifExportService
                 }
                 using var cache = new GifFrameCache(cacheRoot, 512L * 1024 * 1024);
                 var worker = new GifEncodingService();
-                var lastCached = TimeSpan.Zero;
+                var nextDue = TimeSpan.Zero;
                 // Samples at 12 fps: a frame at 0.000 s is kept and the next is due at 0.083 s, so
                 // frames at 0.033 and 0.067 are skipped.
                 var interval = TimeSpan.FromSeconds(1.0 / 12);
@@ -52,7 +52,7 @@ internal sealed class VideoGifExportService
                     {
                         throw new InvalidOperationException(LocalizationService.T("仅小于 30 秒的视频可以保存为 GIF。"));
                     }
-                    if (frame.Timestamp < lastCached)
+                    if (frame.Timestamp < nextDue)
                     {
                         continue;
                     }
@@ -66,7 +66,7 @@ internal sealed class VideoGifExportService
                     {
                         throw new IOException(LocalizationService.T("GIF 转换缓存不足，请缩小视频尺寸后重试。"));
                     }
-                    lastCached = frame.Timestamp + interval;
+                    nextDue = frame.Timestamp + interval;
                     // Decoding covers 0–45 %: 15 s into a 20 s video reports 33.
                     progress.Report(Math.Clamp((int)(frame.Timestamp.TotalSeconds / reader.Duration.TotalSeconds * 45), 0, 45));
                 }

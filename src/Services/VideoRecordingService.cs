@@ -252,8 +252,8 @@ internal sealed class Mp4Writer : IDisposable
     internal void Write(byte[] pixels, TimeSpan timestamp, TimeSpan duration)
     {
         using IMFMediaBuffer buffer = MediaFactory.MFCreateMemoryBuffer(pixels.Length);
-        buffer.Lock(out nint source, out _, out _);
-        try { System.Runtime.InteropServices.Marshal.Copy(pixels, 0, source, pixels.Length); } finally { buffer.Unlock(); }
+        buffer.Lock(out nint data, out _, out _);
+        try { System.Runtime.InteropServices.Marshal.Copy(pixels, 0, data, pixels.Length); } finally { buffer.Unlock(); }
         buffer.CurrentLength = pixels.Length;
         using IMFSample sample = MediaFactory.MFCreateSample();
         // Media Foundation times are in 100 ns units, the same as TimeSpan ticks. A duration must
