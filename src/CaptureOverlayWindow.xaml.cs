@@ -82,7 +82,7 @@ public partial class CaptureOverlayWindow : Window
         };
     }
 
-    public System.Windows.Media.Imaging.BitmapSource? ResultImage { get; private set; }
+    public BitmapSource? ResultImage { get; private set; }
     public ScrollCaptureRegion? ScrollCaptureRegion { get; private set; }
     public bool OcrRequested { get; private set; }
     public Exception? Failure { get; private set; }
@@ -958,8 +958,7 @@ public partial class CaptureOverlayWindow : Window
         PositionOcrSidePanel();
         try
         {
-            BitmapSource image = _document.Render(null);
-            OcrResult result = await OcrService.Shared.RecognizeAsync(image, cancellationToken);
+            OcrResult result = await OcrService.Shared.RecognizeAsync(_document.Render(null), cancellationToken);
             // Drops the result when the panel was closed during recognition.
             if (cancellationToken.IsCancellationRequested || OcrSidePanel.Visibility != Visibility.Visible) return;
             OcrLoadingMask.Visibility = Visibility.Collapsed;
@@ -976,7 +975,7 @@ public partial class CaptureOverlayWindow : Window
             // For "ab\ncd" this reports 2 lines and 4 characters, because newlines are not
             // counted.
             int lineCount = _ocrRawText.Split('\n').Length;
-            OcrStatsText.Text = LocalizationService.F("{0} 行 · {1} 字", new object[] { lineCount, _ocrRawText.Replace("\n", "").Length });
+            OcrStatsText.Text = LocalizationService.F("{0} 行 · {1} 字", lineCount, _ocrRawText.Replace("\n", "").Length);
             OcrFeedbackText.Text = $"{result.Elapsed.TotalMilliseconds:0}ms";
             OcrResultBox.Focus();
             OcrResultBox.SelectAll();
@@ -986,7 +985,7 @@ public partial class CaptureOverlayWindow : Window
         {
             if (cancellationToken.IsCancellationRequested) return;
             OcrLoadingMask.Visibility = Visibility.Collapsed;
-            OcrFeedbackText.Text = LocalizationService.F("文字识别失败：{0}", new object[] { ex.Message });
+            OcrFeedbackText.Text = LocalizationService.F("文字识别失败：{0}", ex.Message);
         }
     }
 

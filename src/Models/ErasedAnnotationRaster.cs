@@ -61,7 +61,7 @@ internal sealed class ErasedAnnotationRaster
                 int y1 = Math.Min(Original.Height, (int)Math.Ceiling(bounds.Bottom - Original.Bounds.Top));
                 int width = x1 - x0, height = y1 - y0;
                 if (width <= 0 || height <= 0) continue;
-                byte[] rect = new byte[width * height * 4];
+                byte[] pixels = new byte[width * height * 4];
                 for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                 {
@@ -70,10 +70,10 @@ internal sealed class ErasedAnnotationRaster
                     // turns 255 into 127.
                     int inverse = 255 - _mask.Coverage(new(Original.Bounds.Left + x0 + x, Original.Bounds.Top + y0 + y));
                     int source = ((y0 + y) * Original.Width + x0 + x) * 4, target = (y * width + x) * 4;
-                    for (int i = 0; i < 4; i++) rect[target + i] = (byte)((Original.Pixels[source + i] * inverse + 127) / 255);
+                    for (int i = 0; i < 4; i++) pixels[target + i] = (byte)((Original.Pixels[source + i] * inverse + 127) / 255);
                 }
                 // Copied row by row because BackBufferStride can exceed width * 4.
-                for (int y = 0; y < height; y++) Marshal.Copy(rect, y * width * 4, Image.BackBuffer + (y0 + y) * Image.BackBufferStride + x0 * 4, width * 4);
+                for (int y = 0; y < height; y++) Marshal.Copy(pixels, y * width * 4, Image.BackBuffer + (y0 + y) * Image.BackBufferStride + x0 * 4, width * 4);
                 Image.AddDirtyRect(new Int32Rect(x0, y0, width, height));
             }
         }

@@ -134,7 +134,7 @@ internal sealed class RecordingEffects
                     Math.Clamp(cy + 22 * scale, viewport.Top + 2, viewport.Bottom - labelHeight - 2), labelWidth, labelHeight);
                 using var background = new SolidBrush(Color.FromArgb((int)(230 * pointer.Opacity), 18, 20, 27));
                 using var text = new SolidBrush(Color.FromArgb((int)(255 * pointer.Opacity), Color.White));
-                using var path = new System.Drawing.Drawing2D.GraphicsPath();
+                using var path = new GraphicsPath();
                 // The corner radius never exceeds the label's own size.
                 var radius = Math.Min(12 * scale, Math.Min(label.Width, label.Height));
                 path.AddArc(label.Left, label.Top, radius, radius, 180, 90);

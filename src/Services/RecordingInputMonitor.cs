@@ -20,7 +20,7 @@ internal sealed class RecordingInputMonitor : IDisposable
     internal RecordingInputMonitor(GifCaptureRegion region, AppSettings settings, RecordingEffects effects)
     {
         _region = region; _effects = effects;
-        _mouseCallback = Mouse;
+        _mouseCallback = MouseHookProc;
         try
         {
             var instance = RecordingNative.GetModuleHandle(null);
@@ -46,7 +46,7 @@ internal sealed class RecordingInputMonitor : IDisposable
     internal static string MouseButtonLabel(uint buttons)
         => LocalizationService.T((buttons & 1) != 0 ? "鼠标左键" : (buttons & 2) != 0 ? "鼠标右键" : (buttons & 4) != 0 ? "鼠标中键" : "鼠标侧键");
 
-    private IntPtr Mouse(int code, IntPtr message, IntPtr data)
+    private IntPtr MouseHookProc(int code, IntPtr message, IntPtr data)
     {
         try
         {
@@ -68,7 +68,7 @@ internal sealed class RecordingInputMonitor : IDisposable
                 RecordingNative.GetWindowThreadProcessId(root, out var pid);
                 // Ignores points outside the area and over this process's own windows. In window
                 // mode, the root window under the cursor must be the target.
-                if (bounds.Width > 0 && bounds.Height > 0 && bounds.Contains(p.X, p.Y) && (uint)pid != Environment.ProcessId
+                if (bounds.Width > 0 && bounds.Height > 0 && bounds.Contains(p.X, p.Y) && pid != Environment.ProcessId
                     && (_region.WindowHandle == 0 || root == _region.WindowHandle))
                 {
                     var x = (float)(p.X - bounds.X) / bounds.Width;
@@ -84,8 +84,8 @@ internal sealed class RecordingInputMonitor : IDisposable
                     {
                         // The high word of MouseData is the signed wheel delta. Positive means up
                         // or right.
-                        var up2 = (short)(info.MouseData >> 16) > 0;
-                        _effects.Pointer(x, y, LocalizationService.T(message == RecordingNative.WmMouseWheel ? up2 ? "滚轮向上" : "滚轮向下" : up2 ? "滚轮向右" : "滚轮向左"), false);
+                        var wheelPositive = (short)(info.MouseData >> 16) > 0;
+                        _effects.Pointer(x, y, LocalizationService.T(message == RecordingNative.WmMouseWheel ? wheelPositive ? "滚轮向上" : "滚轮向下" : wheelPositive ? "滚轮向右" : "滚轮向左"), false);
                     }
                 }
                 else if (_mouseButtons != 0) _effects.EndPointer(true);

@@ -97,14 +97,14 @@ internal sealed class ShelfWorkspaceService
         string nextId = CurrentId == id ? destinationId ?? "default" : CurrentId;
         _save(next, nextId);
         // Takes a snapshot, because removing from _items while enumerating it would throw.
-        var notes = _items.Where(item => item.ShelfId == id).ToArray();
-        foreach (var note in notes)
+        var shelfItems = _items.Where(item => item.ShelfId == id).ToArray();
+        foreach (var shelfItem in shelfItems)
         {
-            note.IsSelected = false;
-            if (destinationId is null) _items.Remove(note); else note.ShelfId = destinationId;
+            shelfItem.IsSelected = false;
+            if (destinationId is null) _items.Remove(shelfItem); else shelfItem.ShelfId = destinationId;
         }
         Shelves.Remove(Shelves.Single(s => s.Id == id)); CurrentId = nextId; Changed?.Invoke();
         // Returns the discarded items, or an empty array when they were moved.
-        return destinationId is null ? notes : [];
+        return destinationId is null ? shelfItems : [];
     }
 }

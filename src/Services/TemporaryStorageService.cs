@@ -88,7 +88,7 @@ internal sealed class TemporaryStorageService : IDisposable
         var token = Guid.NewGuid().ToString("N");
         // Example: process 1234 gives "1234_" followed by 32 hex digits.
         var directory = Path.Combine(tuckDockRoot, $"{Environment.ProcessId}_{token}");
-        if (System.IO.Directory.Exists(directory)) throw new IOException(LocalizationService.T("无法创建独立的临时会话目录。"));
+        if (Directory.Exists(directory)) throw new IOException(LocalizationService.T("无法创建独立的临时会话目录。"));
         Directory.CreateDirectory(directory);
         var session = new Session(root, directory, token); var markerCreated = false;
         try
